@@ -162,8 +162,7 @@ public static class NativeOverlay
     /// <summary>顶部通知：传已分好行的本地化文本；null / 空 = 清空。</summary>
     public static void SetToast(IList<string> lines)
     {
-        if (!Ready) return;
-        SetBlock(_toast, Join(lines, null), _toast.Bold);
+        SetToast(lines, -1);
     }
 
     /// <summary>带版本的顶部通知：version 与上次相同（且非负）时跳过刷新。</summary>

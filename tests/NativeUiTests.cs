@@ -114,6 +114,9 @@ public class NativeUiTests
         NativeOverlay.SetToast(new[] { "a" }, 1);
         NativeOverlay.SetToast(new[] { "b" }, 1);
         Assert.Equal("a", Text("Toast").text);
+        NativeOverlay.SetToast(new[] { "b" });
+        NativeOverlay.SetToast(new[] { "a" }, 1);
+        Assert.Equal("a", Text("Toast").text);
     }
 
     [Fact]
