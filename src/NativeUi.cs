@@ -352,9 +352,9 @@ public static class NativeOverlay
         { if (b.Root.gameObject.activeSelf) b.Root.gameObject.SetActive(false); b.Last = null; return; }
         if (!b.Root.gameObject.activeSelf) b.Root.gameObject.SetActive(true);
         float size = CurrentFontSize();
-        // Cache key is content, font size and screen height.
-        if (content == b.Last && Mathf.Approximately(size, b.LastSize) && Screen.height == b.LastScreenHeight) return;
-        b.Last = content; b.LastSize = size; b.LastScreenHeight = Screen.height;
+        // Cache key is content, font size and screen size.
+        if (content == b.Last && Mathf.Approximately(size, b.LastSize) && Screen.height == b.LastScreenHeight && Screen.width == b.LastScreenWidth) return;
+        b.Last = content; b.LastSize = size; b.LastScreenHeight = Screen.height; b.LastScreenWidth = Screen.width;
         float width = Screen.width * b.WidthFraction;
         var text = b.Text;
         text.fontSize = size;
@@ -422,9 +422,10 @@ public static class NativeOverlay
         public TextMeshProUGUI Text;
         public float WidthFraction;   // 块宽占屏比例
         public bool Bold;
-        public string Last;           // 排版缓存：上次内容（与字号、屏高一起判定）
+        public string Last;           // 排版缓存：上次内容（与字号、屏幕宽高一起判定）
         public float LastSize;
         public int LastScreenHeight;
+        public int LastScreenWidth;
         /// <summary>
         /// -1 matches what the unversioned calls pass. Hidden blocks are set to int.MinValue.
         /// </summary>

@@ -204,5 +204,8 @@ public class NativeUiTests
         Screen.height = 480;                                // 480 / 54 rounds to 9, raised to 16
         NativeOverlay.SetToast(new[] { "a" });
         Assert.Equal(16f, Text("Toast").fontSize);
+        Screen.width = 1000;                                // width alone changes, same content
+        NativeOverlay.SetToast(new[] { "a" });
+        Assert.Equal(450f, Block("Toast").sizeDelta.x);
     }
 }
