@@ -120,7 +120,7 @@ public static class NativeOverlay
         {
             if (Mathf.Approximately(_panelWidthFraction, value)) return;
             _panelWidthFraction = value;
-            if (_panel != null) { _panel.WidthFraction = value; _panel.Last = null; }
+            if (_panel != null) { _panel.WidthFraction = value; _panel.LastContent = null; }
         }
     }
     private static float _fontSizeDivisor = 34f;   // 字号除数：fontSize = max(16, Screen.height / divisor)
@@ -190,8 +190,8 @@ public static class NativeOverlay
         {
             SetBlock(b, null, b.Bold);
             // int.MinValue makes the next versioned call redraw even if it repeats the version
-            // from before hiding. SetBlock has already cleared Last, but the version check runs
-            // first.
+            // from before hiding. SetBlock has already cleared LastContent, but the version check
+            // runs first.
             b.LastVersion = int.MinValue;
             // 面板关闭时职业介绍块连带收起
             SetBlock(_intro, null, _intro.Bold);
@@ -349,12 +349,12 @@ public static class NativeOverlay
     {
         if (b == null || b.Root == null) return;
         if (string.IsNullOrEmpty(content))
-        { if (b.Root.gameObject.activeSelf) b.Root.gameObject.SetActive(false); b.Last = null; return; }
+        { if (b.Root.gameObject.activeSelf) b.Root.gameObject.SetActive(false); b.LastContent = null; return; }
         if (!b.Root.gameObject.activeSelf) b.Root.gameObject.SetActive(true);
         float size = CurrentFontSize();
         // Cache key is content, font size and screen size.
-        if (content == b.Last && Mathf.Approximately(size, b.LastSize) && Screen.height == b.LastScreenHeight && Screen.width == b.LastScreenWidth) return;
-        b.Last = content; b.LastSize = size; b.LastScreenHeight = Screen.height; b.LastScreenWidth = Screen.width;
+        if (content == b.LastContent && Mathf.Approximately(size, b.LastSize) && Screen.height == b.LastScreenHeight && Screen.width == b.LastScreenWidth) return;
+        b.LastContent = content; b.LastSize = size; b.LastScreenHeight = Screen.height; b.LastScreenWidth = Screen.width;
         float width = Screen.width * b.WidthFraction;
         var text = b.Text;
         text.fontSize = size;
@@ -389,9 +389,9 @@ public static class NativeOverlay
             if (Mathf.Approximately(_fontSizeDivisor, value) || value <= 0f) return;
             _fontSizeDivisor = value;
             // 仅清缓存、不立刻排版（让下次刷新统一应用）
-            if (_toast != null) _toast.Last = null;
-            if (_panel != null) _panel.Last = null;
-            if (_intro != null) _intro.Last = null;
+            if (_toast != null) _toast.LastContent = null;
+            if (_panel != null) _panel.LastContent = null;
+            if (_intro != null) _intro.LastContent = null;
         }
     }
 
@@ -422,7 +422,7 @@ public static class NativeOverlay
         public TextMeshProUGUI Text;
         public float WidthFraction;   // 块宽占屏比例
         public bool Bold;
-        public string Last;           // 排版缓存：上次内容（与字号、屏幕宽高一起判定）
+        public string LastContent;    // 排版缓存：上次内容（与字号、屏幕宽高一起判定）
         public float LastSize;
         public int LastScreenHeight;
         public int LastScreenWidth;
